@@ -1,0 +1,454 @@
+using System.IdentityModel.Tokens.Jwt;
+using Microsoft.IdentityModel.Tokens;
+using System.Security.Claims;
+using System.Web;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using MySql.Data.MySqlClient;
+using BELVITRA.models;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Primitives;
+using System.Text.Json;
+using System.Net.Http.Headers;
+using Org.BouncyCastle.Asn1.Ocsp;
+
+namespace BELVITRA.services
+{
+    public class quotation
+    {
+        private readonly Microsoft.AspNetCore.Http.IHttpContextAccessor _httpContextAccessor;
+        private dbServices ds = new dbServices();
+        decryptService cm = new decryptService();
+        private readonly Dictionary<string, string> jwt_config = new Dictionary<string, string>();
+        private Microsoft.Extensions.Configuration.IConfiguration appsettings = new
+Microsoft.Extensions.Configuration.ConfigurationBuilder()
+.AddJsonFile($"appsettings.json").Build();
+        public quotation(Microsoft.AspNetCore.Http.IHttpContextAccessor httpContextAccessor)
+        {
+            _httpContextAccessor = httpContextAccessor;
+
+        }
+
+        public async System.Threading.Tasks.Task<responseData> sendQuotes(requestData req)
+        {
+            responseData resData = new responseData();
+            resData.rData["rCode"] = 0;
+            resData.eventID = req.eventID;
+            try
+            {
+                string encData = req.addInfo["encData"].ToString();
+                HttpContext httpContextAccessor = _httpContextAccessor.HttpContext;
+
+                StringValues headerValue;
+                headerValue = httpContextAccessor.Request.Headers["guid"];
+
+                var guid = headerValue.ToString();
+                string decData = cm.AESDecrypt(guid, encData);
+                var DAT = JObject.Parse(decData);
+                var param11 = new MySqlParameter[]
+                  {
+                  new MySqlParameter("@U_ID",DAT["uId"])
+                  };
+                var query11 = "SELECT * FROM velrarel.m_com_users where  U_ID=@U_ID";
+                var result11 = ds.ExecuteSQLName(query11, param11);
+                var C_U_KEY = result11[0][0]["_KEY"].ToString();
+                var hash = cm.getHash(decData);
+                string encHashData = req.addInfo["encHashData"].ToString();
+                string decryptHash = cm.decryptWithPrivateKey(encHashData, C_U_KEY);
+                if (String.Compare(hash, decryptHash, true) != 0)
+                {
+                    resData.rStatus = 200;
+                    resData.rData["rCode"] = 101;
+                    resData.rData["rMessage"] = "Your session has been expire please login Again.";
+                    return resData;
+                }
+                var roleid = 6;
+                var uId = DAT["uId"];
+                Dictionary<string, object> reqx1 = new Dictionary<string, object>();
+                reqx1.Add("roleId", roleid);
+                reqx1.Add("uId", uId);
+                reqx1.Add("AUDIT_REMARKS", "");
+                reqx1.Add("EVENT", "ADD_ENTRY");
+                var T_ID = ds.commonAuditTrans(reqx1);
+                var param = new MySqlParameter[]
+                    {
+                   new MySqlParameter("@pharmacyId",DAT["pharmacyId"]),
+                   new MySqlParameter("@patId",DAT["patId"]),
+                   new MySqlParameter("@apptId",DAT["apptId"]),
+                   new MySqlParameter("@medicine",DAT["medicine"]),
+                    new MySqlParameter("@GEOLOCATION",DAT["geolocation"]),
+                   new MySqlParameter("@status",(object)0),
+                    };
+                var query1 = $"INSERT INTO velrarel.e_pharmacy_quotes(PHARMACY_ID,PAT_ID,APPT_ID,T_ID,MEDICINE,STATUS,GEOLOCATION) values(@pharmacyId,@patId,@apptId,{T_ID},@medicine,@status,@GEOLOCATION)";
+                var result1 = ds.ExecuteInsertAndGetLastId(query1, param);
+                Dictionary<string, dynamic> reqx = new Dictionary<string, dynamic>();
+                reqx.Add("_event_category", "New Quotation Received");
+                reqx.Add("_event_category_record_id", result1);
+                reqx.Add("_to_user_id", DAT["PHAR_U_ID"]);
+                reqx.Add("_by_user_id", DAT["uId"]);
+                ds.commonFunction(reqx);
+                resData.rData["rCode"] = 0;
+                resData.rData["rMessage"] = "Send Quotation Successfully";
+
+            }
+            catch (Exception e)
+            {
+                resData.rData["rCode"] = 105;
+                resData.rData["rData"] = errors.err[105] + Environment.NewLine + e.Message;
+            }
+            return resData;
+        }
+
+        public async System.Threading.Tasks.Task<responseData> getQuotesRequest(requestData req)
+        {
+            responseData resData = new responseData();
+            resData.rData["rCode"] = 0;
+            resData.eventID = req.eventID;
+            try
+            {
+                string encData = req.addInfo["encData"].ToString();
+                HttpContext httpContextAccessor = _httpContextAccessor.HttpContext;
+
+                StringValues headerValue;
+                headerValue = httpContextAccessor.Request.Headers["guid"];
+
+                var guid = headerValue.ToString();
+                string decData = cm.AESDecrypt(guid, encData);
+                var DAT = JObject.Parse(decData);
+                var param11 = new MySqlParameter[]
+                  {
+                  new MySqlParameter("@U_ID",DAT["uId"])
+                  };
+                var query11 = "SELECT * FROM velrarel.m_com_users where  U_ID=@U_ID";
+                var result11 = ds.ExecuteSQLName(query11, param11);
+                var C_U_KEY = result11[0][0]["_KEY"].ToString();
+                var hash = cm.getHash(decData);
+                string encHashData = req.addInfo["encHashData"].ToString();
+                string decryptHash = cm.decryptWithPrivateKey(encHashData, C_U_KEY);
+                if (String.Compare(hash, decryptHash, true) != 0)
+                {
+                    resData.rStatus = 200;
+                    resData.rData["rCode"] = 101;
+                    resData.rData["rMessage"] = "Your session has been expire please login Again.";
+                    return resData;
+                }
+                List<Dictionary<string, dynamic>> finalList = new List<Dictionary<string, dynamic>>();
+                var pData = new MySqlParameter[]
+                    {
+                   new MySqlParameter("@pharmacyId",DAT["pharmacyId"]),
+                    };
+                var getqR = @"  select m_patients.U_ID as P_U_ID,phar.*,m_com_users.FULL_NAME,m_com_users.MOBILE_NO,m_com_users.EMAIL_ID,m_patients.GENDER,m_patients.IMAGE,m_patients.PINCODE,m_patients.ADDRESS_LINE_1,m_patients.ADDRESS_LINE_2,m_com_users.fcmToken
+                from e_pharmacy_quotes phar
+                INNER JOIN m_com_users ON m_com_users.F_ID = phar.PAT_ID and m_com_users.ROLE_ID=6
+                INNER JOIN m_patients ON m_patients.P_ID =phar.PAT_ID
+                where phar.PHARMACY_ID=@pharmacyId";
+                var getCartData = ds.ExecuteSQLName(getqR, pData);
+                if (getCartData == null)
+                {
+                    resData.rData["rCode"] = 1;
+                    resData.rStatus = 100;
+                    resData.rData["Error"] = "Payload Is Incorrect";
+                    return resData;
+                }
+                for (int i = 0; i < getCartData[0].Length; i++)
+                {
+                    var pData1 = new MySqlParameter[]
+                    {
+                   new MySqlParameter("@pinCode",getCartData[0][i]["PINCODE"]),
+                    };
+                    var getqR1 = @"SELECT pin.PINCODES, m_districts.district_name, m_states.state_name
+                            FROM m_pincodes pin
+                            LEFT JOIN m_districts ON m_districts.district_id = pin.district_id
+                            LEFT JOIN m_states ON m_states.state_id = m_districts.state_id
+                            WHERE pin.PINCODES =@pinCode
+                            GROUP BY pin.PINCODES, m_districts.district_name, m_states.state_name limit 1";
+                    var getCartData1 = ds.executeSQL(getqR1, pData1);
+                    Dictionary<string, dynamic> list1 = new Dictionary<string, dynamic>();
+                    list1.Add("fcmToken", getCartData[0][i]["fcmToken"]);    
+                    list1.Add("P_U_ID", getCartData[0][i]["P_U_ID"]);    
+                    list1.Add("ID", getCartData[0][i]["ID"]);
+                    list1.Add("T_ID", getCartData[0][i]["T_ID"]);
+                    list1.Add("PHARMACY_ID", getCartData[0][i]["PHARMACY_ID"]);
+                    list1.Add("PAT_ID", getCartData[0][i]["PAT_ID"]);
+                    list1.Add("APPT_ID", getCartData[0][i]["APPT_ID"]);
+                    list1.Add("MEDICINE", getCartData[0][i]["MEDICINE"]);
+                    list1.Add("PHARMA_T_ID", getCartData[0][i]["PHARMA_T_ID"].ToString());
+                    list1.Add("GEOLOCATION", getCartData[0][i]["GEOLOCATION"]);
+                    list1.Add("AMOUNT", getCartData[0][i]["AMOUNT"].ToString());
+                    list1.Add("REMARKS", getCartData[0][i]["REMARKS"]);
+                    list1.Add("FULL_NAME", getCartData[0][i]["FULL_NAME"]);
+                    list1.Add("MOBILE_NO", getCartData[0][i]["MOBILE_NO"]);
+                    list1.Add("EMAIL_ID", getCartData[0][i]["EMAIL_ID"]);
+                    list1.Add("PIC", getCartData[0][i]["IMAGE"]);
+                    list1.Add("GENDER", getCartData[0][i]["GENDER"]);
+                    list1.Add("PIN_CODE", getCartData[0][i]["PINCODE"]);
+                    list1.Add("districtname", getCartData1[0][0][1]);
+                    list1.Add("stateName", getCartData1[0][0][2]);
+                    list1.Add("ADDRESS_1", getCartData[0][i]["ADDRESS_LINE_1"]);
+                    list1.Add("ADDRESS_2", getCartData[0][i]["ADDRESS_LINE_2"]);
+                    list1.Add("STATUS", getCartData[0][i]["STATUS"]);
+
+                    finalList.Add(list1);
+                }
+                resData.rData["rData"] = finalList;
+            }
+            catch (Exception e)
+            {
+                resData.rData["rCode"] = 105;
+                resData.rData["rData"] = errors.err[105] + Environment.NewLine + e.Message;
+            }
+            return resData;
+        }
+
+        public async System.Threading.Tasks.Task<responseData> quoteUpdate(requestData req)
+        {
+            responseData resData = new responseData();
+            resData.rData["rCode"] = 0;
+            resData.eventID = req.eventID;
+            try
+            {
+                string encData = req.addInfo["encData"].ToString();
+                HttpContext httpContextAccessor = _httpContextAccessor.HttpContext;
+
+                StringValues headerValue;
+                headerValue = httpContextAccessor.Request.Headers["guid"];
+
+                var guid = headerValue.ToString();
+                string decData = cm.AESDecrypt(guid, encData);
+                var DAT = JObject.Parse(decData);
+                var param11 = new MySqlParameter[]
+                  {
+                  new MySqlParameter("@U_ID",DAT["uId"])
+                  };
+                var query11 = "SELECT * FROM velrarel.m_com_users where  U_ID=@U_ID";
+                var result11 = ds.ExecuteSQLName(query11, param11);
+                var C_U_KEY = result11[0][0]["_KEY"].ToString();
+                var hash = cm.getHash(decData);
+                string encHashData = req.addInfo["encHashData"].ToString();
+                string decryptHash = cm.decryptWithPrivateKey(encHashData, C_U_KEY);
+                if (String.Compare(hash, decryptHash, true) != 0)
+                {
+                    resData.rStatus = 200;
+                    resData.rData["rCode"] = 101;
+                    resData.rData["rMessage"] = "Your session has been expire please login Again.";
+                    return resData;
+                }
+                var roleid = 9;
+                var uId = DAT["uId"];
+                Dictionary<string, object> reqx1 = new Dictionary<string, object>();
+                reqx1.Add("roleId", roleid);
+                reqx1.Add("uId", uId);
+                reqx1.Add("EVENT", "ADD_ENTRY");
+                reqx1.Add("AUDIT_REMARKS", "");
+                var T_ID = ds.commonAuditTrans(reqx1);
+                var pData = new MySqlParameter[]
+                    {
+                   new MySqlParameter("@ID",DAT["ID"]),
+                   new MySqlParameter("@AMOUNT",DAT["AMOUNT"]),
+                   new MySqlParameter("@REMARKS",DAT["REMARKS"]),
+                   new MySqlParameter("@status",1),
+                    };
+                var updateqR = $"update velrarel.e_pharmacy_quotes set AMOUNT=@AMOUNT,PHARMA_T_ID={T_ID},REMARKS=@REMARKS,STATUS=@status where ID=@ID";
+                var getCartData = ds.executeSQL(updateqR, pData);
+                if (getCartData == null)
+                {
+                    resData.rData["rCode"] = 1;
+                    resData.rStatus = 100;
+                    resData.rData["Error"] = "Payload Is Incorrect";
+                    return resData;
+                }
+                Dictionary<string, dynamic> reqx = new Dictionary<string, dynamic>();
+                reqx.Add("_event_category", "New Quotation Received");
+                reqx.Add("_event_category_record_id", DAT["ID"]);
+                reqx.Add("_to_user_id", DAT["P_U_ID"]);
+                reqx.Add("_by_user_id", DAT["uId"]);
+                ds.commonFunction(reqx);
+
+                resData.rData["rCode"] = 0;
+                resData.rData["rMessage"] = "Send Quotation Successfully";
+
+            }
+            catch (Exception e)
+            {
+                resData.rData["rCode"] = 105;
+                resData.rData["rData"] = errors.err[105] + Environment.NewLine + e.Message;
+            }
+
+            return resData;
+        }
+
+        public async System.Threading.Tasks.Task<responseData> quoteReject(requestData req)
+        {
+            responseData resData = new responseData();
+            resData.rData["rCode"] = 0;
+            resData.eventID = req.eventID;
+            try
+            {
+                string encData = req.addInfo["encData"].ToString();
+                HttpContext httpContextAccessor = _httpContextAccessor.HttpContext;
+
+                StringValues headerValue;
+                headerValue = httpContextAccessor.Request.Headers["guid"];
+
+                var guid = headerValue.ToString();
+                string decData = cm.AESDecrypt(guid, encData);
+                var DAT = JsonConvert.DeserializeObject<Dictionary<string, string>>(decData);
+                var param11 = new MySqlParameter[]
+                  {
+                  new MySqlParameter("@U_ID",DAT["uId"])
+                  };
+                var query11 = "SELECT * FROM velrarel.m_com_users where  U_ID=@U_ID";
+                var result11 = ds.ExecuteSQLName(query11, param11);
+                var C_U_KEY = result11[0][0]["_KEY"].ToString();
+                var hash = cm.getHash(decData);
+                string encHashData = req.addInfo["encHashData"].ToString();
+                string decryptHash = cm.decryptWithPrivateKey(encHashData, C_U_KEY);
+                if (String.Compare(hash, decryptHash, true) != 0)
+                {
+                    resData.rStatus = 200;
+                    resData.rData["rCode"] = 101;
+                    resData.rData["rMessage"] = "Your session has been expire please login Again.";
+                    return resData;
+                }
+                if (DAT["tId"].ToString().Equals(""))
+                {
+                    Dictionary<string, object> reqx = new Dictionary<string, object>();
+                    reqx.Add("roleId", 9);
+                    reqx.Add("uId", DAT["uId"]);
+                    reqx.Add("EVENT", "ADD_ENTRY");
+                    reqx.Add("AUDIT_REMARKS", DAT["AuditRemarks"]);
+                    var T_ID = ds.commonAuditTrans(reqx);
+                    var pData = new MySqlParameter[]
+                        {
+                   new MySqlParameter("@ID",DAT["ID"]),
+                   new MySqlParameter("@status",4),
+                        };
+                    var updateqR = $"update velrarel.e_pharmacy_quotes set PHARMA_T_ID={T_ID},STATUS=@status where ID=@ID";
+                    var getCartData = ds.executeSQL(updateqR, pData);
+                    if (getCartData == null)
+                    {
+                        resData.rData["rCode"] = 1;
+                        resData.rStatus = 100;
+                        resData.rData["Error"] = "Payload Is Incorrect";
+                        return resData;
+                    }
+                    resData.rData["rCode"] = 0;
+                    resData.rData["rMessage"] = "Refused Quotation";
+
+                }
+                else
+                {
+                    Dictionary<string, object> reqx = new Dictionary<string, object>();
+                    reqx.Add("roleId", 9);
+                    reqx.Add("tId", DAT["tId"]);
+                    reqx.Add("uId", DAT["uId"]);
+                    reqx.Add("EVENT", "UPDATE_ENTRY");
+                    reqx.Add("AUDIT_REMARKS", DAT["AuditRemarks"]);
+                    var T_ID = ds.commonAuditTrans(reqx);
+                    var pData = new MySqlParameter[]
+                        {
+                   new MySqlParameter("@ID",DAT["ID"]),
+                   new MySqlParameter("@status",4),
+                        };
+                    var updateqR = $"update velrarel.e_pharmacy_quotes set STATUS=@status where ID=@ID";
+                    var getCartData = ds.executeSQL(updateqR, pData);
+                    if (getCartData == null)
+                    {
+                        resData.rData["rCode"] = 1;
+                        resData.rStatus = 100;
+                        resData.rData["Error"] = "Payload Is Incorrect";
+                        return resData;
+                    }
+                    Dictionary<string, dynamic> reqx2 = new Dictionary<string, dynamic>();
+                    reqx2.Add("_event_category", "Quotation Rejected");
+                    reqx2.Add("_event_category_record_id", DAT["ID"]);
+                    reqx2.Add("_to_user_id", DAT["P_U_ID"]);
+                    reqx2.Add("_by_user_id", DAT["uId"]);
+                    ds.commonFunction(reqx2);
+                    resData.rData["rCode"] = 0;
+                    resData.rData["rMessage"] = "Refused Quotation";
+                }
+
+            }
+            catch (Exception e)
+            {
+                resData.rData["rCode"] = 105;
+                resData.rData["rData"] = errors.err[105] + Environment.NewLine + e.Message;
+            }
+            return resData;
+        }
+
+        public async System.Threading.Tasks.Task<responseData> QuotationStatus(requestData req)
+        {
+            responseData resData = new responseData();
+            resData.rData["rCode"] = 0;
+            resData.eventID = req.eventID;
+            try
+            {
+                string encData = req.addInfo["encData"].ToString();
+                HttpContext httpContextAccessor = _httpContextAccessor.HttpContext;
+
+                StringValues headerValue;
+                headerValue = httpContextAccessor.Request.Headers["guid"];
+
+                var guid = headerValue.ToString();
+                string decData = cm.AESDecrypt(guid, encData);
+                var DAT = JsonConvert.DeserializeObject<Dictionary<string, string>>(decData);
+                var param11 = new MySqlParameter[]
+                  {
+                  new MySqlParameter("@U_ID",DAT["uId"])
+                  };
+                var query11 = "SELECT * FROM velrarel.m_com_users where  U_ID=@U_ID";
+                var result11 = ds.ExecuteSQLName(query11, param11);
+                var C_U_KEY = result11[0][0]["_KEY"].ToString();
+                var hash = cm.getHash(decData);
+                string encHashData = req.addInfo["encHashData"].ToString();
+                string decryptHash = cm.decryptWithPrivateKey(encHashData, C_U_KEY);
+                if (String.Compare(hash, decryptHash, true) != 0)
+                {
+                    resData.rStatus = 200;
+                    resData.rData["rCode"] = 101;
+                    resData.rData["rMessage"] = "Your session has been expire please login Again.";
+                    return resData;
+                }
+                Dictionary<string, object> reqx = new Dictionary<string, object>();
+                reqx.Add("roleId", 9);
+                reqx.Add("uId", DAT["uId"]);
+                reqx.Add("tId", DAT["tId"]);
+                reqx.Add("AUDIT_REMARKS", DAT["AuditRemarks"]);
+                reqx.Add("EVENT", "UPDATE_ENTRY");
+                var T_ID = ds.commonAuditTrans(reqx);
+                var pData = new MySqlParameter[]
+                    {
+                   new MySqlParameter("@ID",DAT["ID"]),
+                   new MySqlParameter("@status",DAT["Status"]),
+                    };
+                var updateqR = $"update velrarel.e_pharmacy_quotes set STATUS=@status where ID=@ID";
+                var getCartData = ds.executeSQL(updateqR, pData);
+                if (getCartData == null)
+                {
+                    resData.rData["rCode"] = 1;
+                    resData.rStatus = 100;
+                    resData.rData["Error"] = "Payload Is Incorrect";
+                    return resData;
+                }
+                Dictionary<string, dynamic> reqx2 = new Dictionary<string, dynamic>();
+                reqx2.Add("_event_category", DAT["AuditRemarks"]);
+                reqx2.Add("_event_category_record_id", DAT["ID"]);
+                reqx2.Add("_to_user_id", DAT["P_U_ID"]);
+                reqx2.Add("_by_user_id", DAT["uId"]);
+                ds.commonFunction(reqx2);
+                resData.rData["rCode"] = 0;
+                resData.rData["rMessage"] = "Status Changed";
+            }
+            catch (Exception e)
+            {
+                resData.rData["rCode"] = 105;
+                resData.rData["rData"] = errors.err[105] + Environment.NewLine + e.Message;
+            }
+            return resData;
+        }
+
+    }
+}
