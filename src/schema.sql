@@ -1,0 +1,74 @@
+-- Database, login and tables of the quotation service (MariaDB).
+CREATE DATABASE IF NOT EXISTS velrarel;
+CREATE USER IF NOT EXISTS 'velrarel'@'localhost' IDENTIFIED BY 'velrarel';
+GRANT ALL PRIVILEGES ON velrarel.* TO 'velrarel'@'localhost';
+USE velrarel;
+
+CREATE TABLE IF NOT EXISTS m_com_users (
+    U_ID INT AUTO_INCREMENT PRIMARY KEY,
+    ROLE_ID INT,
+    F_ID INT,
+    FULL_NAME VARCHAR(100),
+    MOBILE_NO VARCHAR(20),
+    EMAIL_ID VARCHAR(100),
+    fcmToken VARCHAR(255),
+    _KEY TEXT
+);
+
+CREATE TABLE IF NOT EXISTS m_patients (
+    P_ID INT AUTO_INCREMENT PRIMARY KEY,
+    U_ID INT,
+    GENDER VARCHAR(10),
+    IMAGE VARCHAR(255),
+    PINCODE VARCHAR(10),
+    ADDRESS_LINE_1 VARCHAR(255),
+    ADDRESS_LINE_2 VARCHAR(255)
+);
+
+CREATE TABLE IF NOT EXISTS m_pincodes (
+    PINCODES VARCHAR(10),
+    district_id INT
+);
+
+CREATE TABLE IF NOT EXISTS m_districts (
+    district_id INT AUTO_INCREMENT PRIMARY KEY,
+    district_name VARCHAR(100),
+    state_id INT
+);
+
+CREATE TABLE IF NOT EXISTS m_states (
+    state_id INT AUTO_INCREMENT PRIMARY KEY,
+    state_name VARCHAR(100)
+);
+
+CREATE TABLE IF NOT EXISTS e_pharmacy_quotes (
+    ID INT AUTO_INCREMENT PRIMARY KEY,
+    PHARMACY_ID INT,
+    PAT_ID INT,
+    APPT_ID INT,
+    T_ID INT,
+    PHARMA_T_ID INT,
+    MEDICINE TEXT,
+    AMOUNT DECIMAL(10,2),
+    REMARKS TEXT,
+    STATUS TINYINT,
+    GEOLOCATION VARCHAR(100)
+);
+
+-- Audit transactions written by dbServices.commonAuditTrans.
+CREATE TABLE IF NOT EXISTS e_audit_trans (
+    T_ID INT AUTO_INCREMENT PRIMARY KEY,
+    ROLE_ID INT,
+    U_ID INT,
+    EVENT VARCHAR(50),
+    AUDIT_REMARKS VARCHAR(255)
+);
+
+-- Notifications stored by dbServices.commonFunction.
+CREATE TABLE IF NOT EXISTS e_notifications (
+    ID INT AUTO_INCREMENT PRIMARY KEY,
+    EVENT_CATEGORY VARCHAR(100),
+    EVENT_CATEGORY_RECORD_ID INT,
+    TO_USER_ID INT,
+    BY_USER_ID INT
+);
