@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddHttpContextAccessor();
-builder.Services.AddScoped<quotation>();
+builder.Services.AddSingleton<quotation>();
 var app = builder.Build();
 
 // Rows carry NULLs as DBNull, which Newtonsoft.Json writes as null.
