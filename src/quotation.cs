@@ -133,6 +133,13 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                     resData.rData["rMessage"] = "Your session has been expire please login Again.";
                     return resData;
                 }
+                if (!result11[0][0]["ROLE_ID"].Equals(9) || result11[0][0]["F_ID"].ToString() != DAT["pharmacyId"].ToString())
+                {
+                    resData.rData["rCode"] = 1;
+                    resData.rStatus = 100;
+                    resData.rData["Error"] = "Payload Is Incorrect";
+                    return resData;
+                }
                 List<Dictionary<string, dynamic>> finalList = new List<Dictionary<string, dynamic>>();
                 var pData = new MySqlParameter[]
                     {
@@ -183,8 +190,8 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                     list1.Add("PIC", getCartData[0][i]["IMAGE"]);
                     list1.Add("GENDER", getCartData[0][i]["GENDER"]);
                     list1.Add("PIN_CODE", getCartData[0][i]["PINCODE"]);
-                    list1.Add("districtname", getCartData1[0][0][1]);
-                    list1.Add("stateName", getCartData1[0][0][2]);
+                    list1.Add("districtname", getCartData1[0].FirstOrDefault()?[1]);
+                    list1.Add("stateName", getCartData1[0].FirstOrDefault()?[2]);
                     list1.Add("ADDRESS_1", getCartData[0][i]["ADDRESS_LINE_1"]);
                     list1.Add("ADDRESS_2", getCartData[0][i]["ADDRESS_LINE_2"]);
                     list1.Add("STATUS", getCartData[0][i]["STATUS"]);
@@ -232,6 +239,13 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                     resData.rStatus = 200;
                     resData.rData["rCode"] = 101;
                     resData.rData["rMessage"] = "Your session has been expire please login Again.";
+                    return resData;
+                }
+                if (!isPartyToQuote(result11[0][0], DAT["ID"]))
+                {
+                    resData.rData["rCode"] = 1;
+                    resData.rStatus = 100;
+                    resData.rData["Error"] = "Payload Is Incorrect";
                     return resData;
                 }
                 var roleid = 9;
@@ -309,6 +323,13 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                     resData.rStatus = 200;
                     resData.rData["rCode"] = 101;
                     resData.rData["rMessage"] = "Your session has been expire please login Again.";
+                    return resData;
+                }
+                if (!isPartyToQuote(result11[0][0], DAT["ID"]))
+                {
+                    resData.rData["rCode"] = 1;
+                    resData.rStatus = 100;
+                    resData.rData["Error"] = "Payload Is Incorrect";
                     return resData;
                 }
                 if (DAT["tId"].ToString().Equals(""))
@@ -412,6 +433,13 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                     resData.rData["rMessage"] = "Your session has been expire please login Again.";
                     return resData;
                 }
+                if (!isPartyToQuote(result11[0][0], DAT["ID"]))
+                {
+                    resData.rData["rCode"] = 1;
+                    resData.rStatus = 100;
+                    resData.rData["Error"] = "Payload Is Incorrect";
+                    return resData;
+                }
                 Dictionary<string, object> reqx = new Dictionary<string, object>();
                 reqx.Add("roleId", 9);
                 reqx.Add("uId", DAT["uId"]);
@@ -450,5 +478,18 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
             return resData;
         }
 
+        // Whether the user is the patient (role 6) or the pharmacy (role 9) of quote ID.
+        private bool isPartyToQuote(Dictionary<string, object> user, object ID)
+        {
+            var pData = new MySqlParameter[]
+                {
+               new MySqlParameter("@ID",ID),
+               new MySqlParameter("@ROLE_ID",user["ROLE_ID"]),
+               new MySqlParameter("@F_ID",user["F_ID"]),
+                };
+            var query = "SELECT ID FROM velrarel.e_pharmacy_quotes where ID=@ID and ((@ROLE_ID=6 and PAT_ID=@F_ID) or (@ROLE_ID=9 and PHARMACY_ID=@F_ID))";
+            var result = ds.executeSQL(query, pData);
+            return result != null && result[0].Length > 0;
+        }
     }
 }

@@ -29,21 +29,29 @@ namespace BELVITRA.tests
         }
 
         [Fact]
-        public async Task getQuotesRequest_lists_every_quote_of_the_pharmacy_with_the_patient_and_their_place()
+        public async Task getQuotesRequest_lists_every_quote_of_the_pharmacy_to_its_own_user_with_the_patient_and_their_place()
         {
             long pharmacy = app.pharmacy();
             long first = (await app.quote(pharmacy)).id, second = (await app.quote(pharmacy)).id;
+            long unknownPlace = app.run("insert into m_patients(PINCODE) values('none')");
+            app.run("insert into m_com_users(ROLE_ID,F_ID) values(6,@p0)", unknownPlace);
+            long third = app.run("insert into e_pharmacy_quotes(PHARMACY_ID,PAT_ID) values(@p0,@p1)", pharmacy, unknownPlace);
 
             JObject answer = await app.post("getQuotesRequest", new { uId = pharmacy, pharmacyId = pharmacy });
 
             Assert.Equal(0, (int)answer["rData"]["rCode"]);
             JArray quotes = (JArray)answer["rData"]["rData"];
-            Assert.Equal(new[] { first, second }, quotes.Select(q => (long)q["ID"]).Order());
+            Assert.Equal(new[] { first, second, third }, quotes.Select(q => (long)q["ID"]).Order());
+            Assert.Equal(JTokenType.Null, quotes.Single(q => (long)q["ID"] == third)["districtname"].Type);
             JToken quote = quotes[0];
             Assert.Equal(app.patientUser, (long)quote["P_U_ID"]);
             Assert.Equal(new[] { "Asha", "9000000001", "asha@example.com", "fcm-asha", "F", "asha.png", "1 Main Road", "Kochi", "Ernakulam", "Kerala", "", "" },
                 new[] { "FULL_NAME", "MOBILE_NO", "EMAIL_ID", "fcmToken", "GENDER", "PIC", "ADDRESS_1", "ADDRESS_2", "districtname", "stateName", "AMOUNT", "PHARMA_T_ID" }.Select(name => (string)quote[name]));
             Assert.Equal(JTokenType.Null, quote["REMARKS"].Type);
+
+            JObject other = await app.post("getQuotesRequest", new { uId = app.pharmacy(), pharmacyId = pharmacy });
+            Assert.Equal("Payload Is Incorrect", (string)other["rData"]["Error"]);
+            Assert.Null(other["rData"]["rData"]);
         }
 
         [Fact]
@@ -104,6 +112,20 @@ namespace BELVITRA.tests
             Assert.Equal((sbyte)2, app.row("select STATUS from e_pharmacy_quotes where ID=@p0", id)[0]);
             Assert.Equal(new object[] { "UPDATE_ENTRY", "Quotation Accepted" }, app.row("select EVENT,AUDIT_REMARKS from e_audit_trans where T_ID=@p0", tId));
             Assert.NotNull(app.row("select ID from e_notifications where EVENT_CATEGORY_RECORD_ID=@p0 and EVENT_CATEGORY='Quotation Accepted' and TO_USER_ID=@p1", id, pharmacy));
+        }
+
+        [Theory]
+        [InlineData("quoteUpdate")]
+        [InlineData("quoteReject")]
+        [InlineData("QuotationStatus")]
+        public async Task a_user_who_is_not_party_to_the_quote_cannot_change_it(string route)
+        {
+            long id = (await app.quote(app.pharmacy())).id;
+
+            JObject answer = await app.post(route, new { uId = app.pharmacy().ToString(), ID = id.ToString(), AMOUNT = "1.00", REMARKS = "Cheaper", tId = "", Status = "2", AuditRemarks = "Quotation Accepted", P_U_ID = app.patientUser.ToString() });
+
+            Assert.Equal("Payload Is Incorrect", (string)answer["rData"]["Error"]);
+            Assert.Equal(new object[] { (sbyte)0, DBNull.Value }, app.row("select STATUS,AMOUNT from e_pharmacy_quotes where ID=@p0", id));
         }
 
         [Theory]

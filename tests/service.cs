@@ -26,10 +26,12 @@ namespace BELVITRA.tests
             run("update m_com_users set F_ID=@p0 where U_ID=@p1", patientId, patientUser);
         }
 
-        // A new pharmacy user; its U_ID serves as its pharmacyId.
+        // A new pharmacy user; its U_ID serves as its pharmacyId, which its F_ID names.
         public long pharmacy()
         {
-            return run("insert into m_com_users(ROLE_ID,FULL_NAME,_KEY) values(9,'Pharmacy',@p0)", rsa.ExportRSAPrivateKeyPem());
+            long id = run("insert into m_com_users(ROLE_ID,FULL_NAME,_KEY) values(9,'Pharmacy',@p0)", rsa.ExportRSAPrivateKeyPem());
+            run("update m_com_users set F_ID=U_ID where U_ID=@p0", id);
+            return id;
         }
 
         // The patient asks the pharmacy for a quote; returns the answer and the quote's ID.
@@ -63,7 +65,7 @@ namespace BELVITRA.tests
         }
 
         // Runs a statement; returns the id of the row it inserted.
-        private long run(string query, params object[] args)
+        public long run(string query, params object[] args)
         {
             return ds.ExecuteInsertAndGetLastId(query, parameters(args));
         }
