@@ -7,8 +7,6 @@ using Newtonsoft.Json.Linq;
 using MySql.Data.MySqlClient;
 using BELVITRA.models;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Primitives;
 using System.Text.Json;
 using System.Net.Http.Headers;
 using Org.BouncyCastle.Asn1.Ocsp;
@@ -38,12 +36,7 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
             try
             {
                 string encData = req.addInfo["encData"].ToString();
-                HttpContext httpContextAccessor = _httpContextAccessor.HttpContext;
-
-                StringValues headerValue;
-                headerValue = httpContextAccessor.Request.Headers["guid"];
-
-                var guid = headerValue.ToString();
+                var guid = _httpContextAccessor.HttpContext.Request.Headers["guid"].ToString();
                 string decData = cm.AESDecrypt(guid, encData);
                 var DAT = JObject.Parse(decData);
                 var param11 = new MySqlParameter[]
@@ -63,11 +56,9 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                     resData.rData["rMessage"] = "Your session has been expire please login Again.";
                     return resData;
                 }
-                var roleid = 6;
-                var uId = DAT["uId"];
                 Dictionary<string, object> reqx1 = new Dictionary<string, object>();
-                reqx1.Add("roleId", roleid);
-                reqx1.Add("uId", uId);
+                reqx1.Add("roleId", 6);
+                reqx1.Add("uId", DAT["uId"]);
                 reqx1.Add("AUDIT_REMARKS", "");
                 reqx1.Add("EVENT", "ADD_ENTRY");
                 var T_ID = ds.commonAuditTrans(reqx1);
@@ -108,12 +99,7 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
             try
             {
                 string encData = req.addInfo["encData"].ToString();
-                HttpContext httpContextAccessor = _httpContextAccessor.HttpContext;
-
-                StringValues headerValue;
-                headerValue = httpContextAccessor.Request.Headers["guid"];
-
-                var guid = headerValue.ToString();
+                var guid = _httpContextAccessor.HttpContext.Request.Headers["guid"].ToString();
                 string decData = cm.AESDecrypt(guid, encData);
                 var DAT = JObject.Parse(decData);
                 var param11 = new MySqlParameter[]
@@ -216,12 +202,7 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
             try
             {
                 string encData = req.addInfo["encData"].ToString();
-                HttpContext httpContextAccessor = _httpContextAccessor.HttpContext;
-
-                StringValues headerValue;
-                headerValue = httpContextAccessor.Request.Headers["guid"];
-
-                var guid = headerValue.ToString();
+                var guid = _httpContextAccessor.HttpContext.Request.Headers["guid"].ToString();
                 string decData = cm.AESDecrypt(guid, encData);
                 var DAT = JObject.Parse(decData);
                 var param11 = new MySqlParameter[]
@@ -248,11 +229,9 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                     resData.rData["Error"] = "Payload Is Incorrect";
                     return resData;
                 }
-                var roleid = 9;
-                var uId = DAT["uId"];
                 Dictionary<string, object> reqx1 = new Dictionary<string, object>();
-                reqx1.Add("roleId", roleid);
-                reqx1.Add("uId", uId);
+                reqx1.Add("roleId", 9);
+                reqx1.Add("uId", DAT["uId"]);
                 reqx1.Add("EVENT", "ADD_ENTRY");
                 reqx1.Add("AUDIT_REMARKS", "");
                 var T_ID = ds.commonAuditTrans(reqx1);
@@ -300,12 +279,7 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
             try
             {
                 string encData = req.addInfo["encData"].ToString();
-                HttpContext httpContextAccessor = _httpContextAccessor.HttpContext;
-
-                StringValues headerValue;
-                headerValue = httpContextAccessor.Request.Headers["guid"];
-
-                var guid = headerValue.ToString();
+                var guid = _httpContextAccessor.HttpContext.Request.Headers["guid"].ToString();
                 string decData = cm.AESDecrypt(guid, encData);
                 var DAT = JsonConvert.DeserializeObject<Dictionary<string, string>>(decData);
                 var param11 = new MySqlParameter[]
@@ -366,7 +340,7 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                     reqx.Add("uId", DAT["uId"]);
                     reqx.Add("EVENT", "UPDATE_ENTRY");
                     reqx.Add("AUDIT_REMARKS", DAT["AuditRemarks"]);
-                    var T_ID = ds.commonAuditTrans(reqx);
+                    ds.commonAuditTrans(reqx);
                     var pData = new MySqlParameter[]
                         {
                    new MySqlParameter("@ID",DAT["ID"]),
@@ -408,12 +382,7 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
             try
             {
                 string encData = req.addInfo["encData"].ToString();
-                HttpContext httpContextAccessor = _httpContextAccessor.HttpContext;
-
-                StringValues headerValue;
-                headerValue = httpContextAccessor.Request.Headers["guid"];
-
-                var guid = headerValue.ToString();
+                var guid = _httpContextAccessor.HttpContext.Request.Headers["guid"].ToString();
                 string decData = cm.AESDecrypt(guid, encData);
                 var DAT = JsonConvert.DeserializeObject<Dictionary<string, string>>(decData);
                 var param11 = new MySqlParameter[]
@@ -446,7 +415,7 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                 reqx.Add("tId", DAT["tId"]);
                 reqx.Add("AUDIT_REMARKS", DAT["AuditRemarks"]);
                 reqx.Add("EVENT", "UPDATE_ENTRY");
-                var T_ID = ds.commonAuditTrans(reqx);
+                ds.commonAuditTrans(reqx);
                 var pData = new MySqlParameter[]
                     {
                    new MySqlParameter("@ID",DAT["ID"]),
