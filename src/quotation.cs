@@ -136,19 +136,19 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                 INNER JOIN m_com_users ON m_com_users.F_ID = phar.PAT_ID and m_com_users.ROLE_ID=6
                 INNER JOIN m_patients ON m_patients.P_ID =phar.PAT_ID
                 where phar.PHARMACY_ID=@pharmacyId";
-                var getCartData = ds.ExecuteSQLName(getqR, pData);
-                if (getCartData == null)
+                var quotes = ds.ExecuteSQLName(getqR, pData);
+                if (quotes == null)
                 {
                     resData.rData["rCode"] = 1;
                     resData.rStatus = 100;
                     resData.rData["Error"] = "Payload Is Incorrect";
                     return resData;
                 }
-                for (int i = 0; i < getCartData[0].Length; i++)
+                for (int i = 0; i < quotes[0].Length; i++)
                 {
                     var pData1 = new MySqlParameter[]
                     {
-                   new MySqlParameter("@pinCode",getCartData[0][i]["PINCODE"]),
+                   new MySqlParameter("@pinCode",quotes[0][i]["PINCODE"]),
                     };
                     var getqR1 = @"SELECT pin.PINCODES, m_districts.district_name, m_states.state_name
                             FROM m_pincodes pin
@@ -156,33 +156,33 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                             LEFT JOIN m_states ON m_states.state_id = m_districts.state_id
                             WHERE pin.PINCODES =@pinCode
                             GROUP BY pin.PINCODES, m_districts.district_name, m_states.state_name limit 1";
-                    var getCartData1 = ds.executeSQL(getqR1, pData1);
-                    Dictionary<string, dynamic> list1 = new Dictionary<string, dynamic>();
-                    list1.Add("fcmToken", getCartData[0][i]["fcmToken"]);    
-                    list1.Add("P_U_ID", getCartData[0][i]["P_U_ID"]);    
-                    list1.Add("ID", getCartData[0][i]["ID"]);
-                    list1.Add("T_ID", getCartData[0][i]["T_ID"]);
-                    list1.Add("PHARMACY_ID", getCartData[0][i]["PHARMACY_ID"]);
-                    list1.Add("PAT_ID", getCartData[0][i]["PAT_ID"]);
-                    list1.Add("APPT_ID", getCartData[0][i]["APPT_ID"]);
-                    list1.Add("MEDICINE", getCartData[0][i]["MEDICINE"]);
-                    list1.Add("PHARMA_T_ID", getCartData[0][i]["PHARMA_T_ID"].ToString());
-                    list1.Add("GEOLOCATION", getCartData[0][i]["GEOLOCATION"]);
-                    list1.Add("AMOUNT", getCartData[0][i]["AMOUNT"].ToString());
-                    list1.Add("REMARKS", getCartData[0][i]["REMARKS"]);
-                    list1.Add("FULL_NAME", getCartData[0][i]["FULL_NAME"]);
-                    list1.Add("MOBILE_NO", getCartData[0][i]["MOBILE_NO"]);
-                    list1.Add("EMAIL_ID", getCartData[0][i]["EMAIL_ID"]);
-                    list1.Add("PIC", getCartData[0][i]["IMAGE"]);
-                    list1.Add("GENDER", getCartData[0][i]["GENDER"]);
-                    list1.Add("PIN_CODE", getCartData[0][i]["PINCODE"]);
-                    list1.Add("districtname", getCartData1[0].FirstOrDefault()?[1]);
-                    list1.Add("stateName", getCartData1[0].FirstOrDefault()?[2]);
-                    list1.Add("ADDRESS_1", getCartData[0][i]["ADDRESS_LINE_1"]);
-                    list1.Add("ADDRESS_2", getCartData[0][i]["ADDRESS_LINE_2"]);
-                    list1.Add("STATUS", getCartData[0][i]["STATUS"]);
+                    var place = ds.executeSQL(getqR1, pData1);
+                    Dictionary<string, dynamic> quote = new Dictionary<string, dynamic>();
+                    quote.Add("fcmToken", quotes[0][i]["fcmToken"]);    
+                    quote.Add("P_U_ID", quotes[0][i]["P_U_ID"]);    
+                    quote.Add("ID", quotes[0][i]["ID"]);
+                    quote.Add("T_ID", quotes[0][i]["T_ID"]);
+                    quote.Add("PHARMACY_ID", quotes[0][i]["PHARMACY_ID"]);
+                    quote.Add("PAT_ID", quotes[0][i]["PAT_ID"]);
+                    quote.Add("APPT_ID", quotes[0][i]["APPT_ID"]);
+                    quote.Add("MEDICINE", quotes[0][i]["MEDICINE"]);
+                    quote.Add("PHARMA_T_ID", quotes[0][i]["PHARMA_T_ID"].ToString());
+                    quote.Add("GEOLOCATION", quotes[0][i]["GEOLOCATION"]);
+                    quote.Add("AMOUNT", quotes[0][i]["AMOUNT"].ToString());
+                    quote.Add("REMARKS", quotes[0][i]["REMARKS"]);
+                    quote.Add("FULL_NAME", quotes[0][i]["FULL_NAME"]);
+                    quote.Add("MOBILE_NO", quotes[0][i]["MOBILE_NO"]);
+                    quote.Add("EMAIL_ID", quotes[0][i]["EMAIL_ID"]);
+                    quote.Add("PIC", quotes[0][i]["IMAGE"]);
+                    quote.Add("GENDER", quotes[0][i]["GENDER"]);
+                    quote.Add("PIN_CODE", quotes[0][i]["PINCODE"]);
+                    quote.Add("districtname", place[0].FirstOrDefault()?[1]);
+                    quote.Add("stateName", place[0].FirstOrDefault()?[2]);
+                    quote.Add("ADDRESS_1", quotes[0][i]["ADDRESS_LINE_1"]);
+                    quote.Add("ADDRESS_2", quotes[0][i]["ADDRESS_LINE_2"]);
+                    quote.Add("STATUS", quotes[0][i]["STATUS"]);
 
-                    finalList.Add(list1);
+                    finalList.Add(quote);
                 }
                 resData.rData["rData"] = finalList;
             }
@@ -243,8 +243,8 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                    new MySqlParameter("@status",1),
                     };
                 var updateqR = $"update velrarel.e_pharmacy_quotes set AMOUNT=@AMOUNT,PHARMA_T_ID={T_ID},REMARKS=@REMARKS,STATUS=@status where ID=@ID";
-                var getCartData = ds.executeSQL(updateqR, pData);
-                if (getCartData == null)
+                var updated = ds.executeSQL(updateqR, pData);
+                if (updated == null)
                 {
                     resData.rData["rCode"] = 1;
                     resData.rStatus = 100;
@@ -320,8 +320,8 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                    new MySqlParameter("@status",4),
                         };
                     var updateqR = $"update velrarel.e_pharmacy_quotes set PHARMA_T_ID={T_ID},STATUS=@status where ID=@ID";
-                    var getCartData = ds.executeSQL(updateqR, pData);
-                    if (getCartData == null)
+                    var updated = ds.executeSQL(updateqR, pData);
+                    if (updated == null)
                     {
                         resData.rData["rCode"] = 1;
                         resData.rStatus = 100;
@@ -347,8 +347,8 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                    new MySqlParameter("@status",4),
                         };
                     var updateqR = $"update velrarel.e_pharmacy_quotes set STATUS=@status where ID=@ID";
-                    var getCartData = ds.executeSQL(updateqR, pData);
-                    if (getCartData == null)
+                    var updated = ds.executeSQL(updateqR, pData);
+                    if (updated == null)
                     {
                         resData.rData["rCode"] = 1;
                         resData.rStatus = 100;
@@ -422,8 +422,8 @@ Microsoft.Extensions.Configuration.ConfigurationBuilder()
                    new MySqlParameter("@status",DAT["Status"]),
                     };
                 var updateqR = $"update velrarel.e_pharmacy_quotes set STATUS=@status where ID=@ID";
-                var getCartData = ds.executeSQL(updateqR, pData);
-                if (getCartData == null)
+                var updated = ds.executeSQL(updateqR, pData);
+                if (updated == null)
                 {
                     resData.rData["rCode"] = 1;
                     resData.rStatus = 100;
